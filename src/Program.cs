@@ -31,7 +31,7 @@ namespace PersonalContactUserCleaner
             Console.WriteLine("Retrieving the database OK: {0} PersonalContacts", Contacts.Count);
             // The backup file always lives next to the executable, so the working directory does
             // not affect which file is read or written.
-            FileName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" + FileName;
+            FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), FileName);
             if (File.Exists(FileName))
             {
                 try
