@@ -261,7 +261,7 @@ namespace PersonalContactUserCleaner
             {
                 // Nothing is written when no contact qualified, so an existing backup file is kept
                 // in that case.
-                if (PCS.Count > 0)
+                if (PCS != null && PCS.Count > 0)
                 {
                     CLogger.Info("Saving");
                     try

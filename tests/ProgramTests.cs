@@ -84,6 +84,11 @@ namespace PersonalContactUserCleaner.Tests
             Assert.DoesNotContain("pc2", backup);
             Assert.DoesNotContain("pc3", backup);
             Assert.Equal(new[] { "p1", "p2", "p3" }, PersonGuids());
+
+            // with no personal contacts at all, the run ends and the backup file is kept
+            Write("CPersonalContact", new object[0]);
+            Run("-s");
+            Assert.Equal(backup, File.ReadAllText(Backup));
         }
 
         [Fact]
